@@ -30,7 +30,7 @@ namespace FfmpegSdk
             // input timeline, given as seconds or hh:mm:ss.
             var pram = "-i \"" + Escape(inputFile) +
                       "\" -ss \"" + Escape(start_time) + "\" -to \"" + Escape(end_time) + "\" \"" + Escape(outputFile) + "\" ";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -67,7 +67,7 @@ namespace FfmpegSdk
                        "\"aevalsrc=0:d=" + Escape(second) + "\" -i \"" + Escape(inputFile2) +
                        "\" -filter_complex \"[0:a][1:a][2:a]concat=n=3:v=0:a=1[aout]\"" +
                        " -map \"[aout]\" \"" + Escape(outputFile) + "\"";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -102,7 +102,7 @@ namespace FfmpegSdk
                                + Escape(bitRate_) + "k\" -ac \"" + Escape(channels_)
                                + "\" \"" + Escape(outputFilePath_) + "\"";
 
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -134,7 +134,7 @@ namespace FfmpegSdk
             var pram = "-i \"" + Escape(inputFilePath_) + "\" -af \"volume=" + Escape(volume_) +
                        "\" \"" + Escape(outputFilePath_) + "\"";
 
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -165,7 +165,7 @@ namespace FfmpegSdk
             // extension.
             var pram = "-i \"" + Escape(inputFilePath_)
                                + "\" \"" + Escape(outputFilePath_) + "\"";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -205,7 +205,7 @@ namespace FfmpegSdk
             // duration=longest lets the delayed speech run past the trimmed music.
             var pram =
                 $@"-i  ""{Escape(inputBackgroundPath_)}"" -vn -i  ""{Escape(inputFilePath_)}""  -vn -y  -filter_complex ""[0:a]volume={Escape(bgmVolum_)}[d0];[d0]aloop=loop=-1:size=2e+09[aconcat];[aconcat]atrim=00:{duration}[acut];[1]adelay={delay}|{delay},volume={Escape(audioVolum_)}[del1];[acut][del1]amix=2:duration=longest""  ""{Escape(outputFilePath_)}""";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
@@ -236,7 +236,7 @@ namespace FfmpegSdk
             // -vn drops the video stream, and the audio is encoded with libmp3lame whatever the
             // output extension is.
             var param = "-i \"" + Escape(inputFilePath_) + "\" -vn" + " -acodec libmp3lame " + "\"" + Escape(outputFilePath_) + "\"";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
@@ -273,7 +273,7 @@ namespace FfmpegSdk
             var param = " -i \"" + Escape(inputFilePath_) + "\" -af silenceremove=stop_periods=-1:stop_duration=" + max_inter +
                         ":stop_threshold=-55dB \"" + Escape(outputFilePath_) + "\" ";
 
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
@@ -305,7 +305,7 @@ namespace FfmpegSdk
             var md5 = Guid.NewGuid().ToString().Replace("-", "");
             var pram = "-i \"" + Escape(inputFilePath_)
                                + "\" -metadata md5=" + md5 + " \"" + Escape(outputFilePath_) + "\"";
-            Process p = new Process();
+            using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = pram;
             p.StartInfo.UseShellExecute = false;
