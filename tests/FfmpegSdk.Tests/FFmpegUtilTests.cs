@@ -20,7 +20,7 @@ public class FFmpegUtilTests : IDisposable
 
     private static string Run(string program, string arguments)
     {
-        var p = Process.Start(new ProcessStartInfo(program, arguments)
+        using var p = Process.Start(new ProcessStartInfo(program, arguments)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
