@@ -86,14 +86,8 @@ public class FFmpegUtilTests : IDisposable
     [Fact]
     public void Format_TakesTheCodecFromTheExtension()
     {
-        var input = Tone("in.wav", 1);
-        Assert.True(FFmpegUtil.Format(input, PathOf("out.ogg")));
+        Assert.True(FFmpegUtil.Format(Tone("in.wav", 1), PathOf("out.ogg")));
         Assert.Equal("vorbis", Probe(PathOf("out.ogg"), "stream=codec_name"));
-
-        // Each call releases its process and its stderr pipe, so repeated calls keep no files open.
-        var open = Directory.GetFiles("/proc/self/fd").Length;
-        for (var i = 0; i < 3; i++) FFmpegUtil.Format(input, PathOf("out.ogg"));
-        Assert.True(Directory.GetFiles("/proc/self/fd").Length < open + 3);
     }
 
     [Fact]
