@@ -28,11 +28,11 @@ namespace FfmpegSdk
             DeletePath(outputFile);
             // -ss and -to come after -i, so they are output options. Both are positions in the
             // input timeline, given as seconds or hh:mm:ss.
-            var pram = "-i \"" + Escape(inputFile) +
+            var param = "-i \"" + Escape(inputFile) +
                       "\" -ss \"" + Escape(start_time) + "\" -to \"" + Escape(end_time) + "\" \"" + Escape(outputFile) + "\" ";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -63,13 +63,13 @@ namespace FfmpegSdk
             // The middle input is generated silence lasting "second" seconds. concat joins the
             // three inputs in order: clip 1, then the silence, then clip 2, and the result is
             // audio only (v=0:a=1).
-            var pram = "-i \"" + Escape(inputFile1) + "\" -f lavfi -i " +
+            var param = "-i \"" + Escape(inputFile1) + "\" -f lavfi -i " +
                        "\"aevalsrc=0:d=" + Escape(second) + "\" -i \"" + Escape(inputFile2) +
                        "\" -filter_complex \"[0:a][1:a][2:a]concat=n=3:v=0:a=1[aout]\"" +
                        " -map \"[aout]\" \"" + Escape(outputFile) + "\"";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -97,14 +97,14 @@ namespace FfmpegSdk
             DeletePath(outputFilePath_);
             // "k" is appended to bitRate_, so the caller passes a plain number, for example "128"
             // gives 128k. sampleRate_ is in Hz and channels_ is a channel count.
-            var pram = "-i \"" + Escape(inputFilePath_)
+            var param = "-i \"" + Escape(inputFilePath_)
                                + "\" -ar \"" + Escape(sampleRate_) + "\" -b:a \""
                                + Escape(bitRate_) + "k\" -ac \"" + Escape(channels_)
                                + "\" \"" + Escape(outputFilePath_) + "\"";
 
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -131,12 +131,12 @@ namespace FfmpegSdk
             DeletePath(outputFilePath_);
             // volume_ goes straight into ffmpeg's volume filter, where a factor such as "0.5"
             // halves the level and a value such as "3dB" is also accepted.
-            var pram = "-i \"" + Escape(inputFilePath_) + "\" -af \"volume=" + Escape(volume_) +
+            var param = "-i \"" + Escape(inputFilePath_) + "\" -af \"volume=" + Escape(volume_) +
                        "\" \"" + Escape(outputFilePath_) + "\"";
 
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -163,11 +163,11 @@ namespace FfmpegSdk
             DeletePath(outputFilePath_);
             // With no codec options, ffmpeg picks the encoder and container from the output file's
             // extension.
-            var pram = "-i \"" + Escape(inputFilePath_)
+            var param = "-i \"" + Escape(inputFilePath_)
                                + "\" \"" + Escape(outputFilePath_) + "\"";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -203,11 +203,11 @@ namespace FfmpegSdk
             // parameter order. The music is looped without end by aloop=-1 and then cut by atrim
             // to "00:{duration}", so 17 gives "00:17", which is 17 seconds. amix with
             // duration=longest lets the delayed speech run past the trimmed music.
-            var pram =
+            var param =
                 $@"-i  ""{Escape(inputBackgroundPath_)}"" -vn -i  ""{Escape(inputFilePath_)}""  -vn -y  -filter_complex ""[0:a]volume={Escape(bgmVolum_)}[d0];[d0]aloop=loop=-1:size=2e+09[aconcat];[aconcat]atrim=00:{duration}[acut];[1]adelay={delay}|{delay},volume={Escape(audioVolum_)}[del1];[acut][del1]amix=2:duration=longest""  ""{Escape(outputFilePath_)}""";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
@@ -303,11 +303,11 @@ namespace FfmpegSdk
             // A new GUID with the dashes removed gives 32 hex characters. Writing it as metadata
             // makes each output file's bytes, and so its hash, differ between runs.
             var md5 = Guid.NewGuid().ToString().Replace("-", "");
-            var pram = "-i \"" + Escape(inputFilePath_)
+            var param = "-i \"" + Escape(inputFilePath_)
                                + "\" -metadata md5=" + md5 + " \"" + Escape(outputFilePath_) + "\"";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
-            p.StartInfo.Arguments = pram;
+            p.StartInfo.Arguments = param;
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardError = true;
             p.StartInfo.CreateNoWindow = true;
