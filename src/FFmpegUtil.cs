@@ -198,13 +198,12 @@ namespace FfmpegSdk
             // twice, "2000|2000", because adelay takes one value per channel and this delays both
             // channels of a stereo track.
             var delay = delay_ * 1000; //延時多長時間 毫秒
-            var duration = duration_; //輸出時長
             // Input 0 is the background music and input 1 is the speech, the reverse of the
             // parameter order. The music is looped without end by aloop=-1 and then cut by atrim
-            // to "00:{duration}", so 17 gives "00:17", which is 17 seconds. amix with
+            // to "00:{duration_}", so 17 gives "00:17", which is 17 seconds. amix with
             // duration=longest lets the delayed speech run past the trimmed music.
             var param =
-                $@"-i  ""{Escape(inputBackgroundPath_)}"" -vn -i  ""{Escape(inputFilePath_)}""  -vn -y  -filter_complex ""[0:a]volume={Escape(bgmVolum_)}[d0];[d0]aloop=loop=-1:size=2e+09[aconcat];[aconcat]atrim=00:{duration}[acut];[1]adelay={delay}|{delay},volume={Escape(audioVolum_)}[del1];[acut][del1]amix=2:duration=longest""  ""{Escape(outputFilePath_)}""";
+                $@"-i  ""{Escape(inputBackgroundPath_)}"" -vn -i  ""{Escape(inputFilePath_)}""  -vn -y  -filter_complex ""[0:a]volume={Escape(bgmVolum_)}[d0];[d0]aloop=loop=-1:size=2e+09[aconcat];[aconcat]atrim=00:{duration_}[acut];[1]adelay={delay}|{delay},volume={Escape(audioVolum_)}[del1];[acut][del1]amix=2:duration=longest""  ""{Escape(outputFilePath_)}""";
             using Process p = new Process();
             p.StartInfo.FileName = ffmpegPath;
             p.StartInfo.Arguments = param;
